@@ -753,6 +753,9 @@ namespace XmlConverter
 									 (abyBuff[24] << 8) |
 									 (abyBuff[25])
 								  ) ;
+				// 一致したレコードの参照ピクチャコピーは、26 byte 読み込みでは [14..21] にある
+				byte[]	abyRpiRecord	= abyBuff ;
+				int		iCopyTop		= 14 ;
 
 
 				while(true)
@@ -814,30 +817,32 @@ namespace XmlConverter
 										(abyBuff[15])
 										) ;
 								}while(uiData != RPI_LastN) ;
+								abyRpiRecord	= abyBuff ;
+								iCopyTop		= 4 ;
 							}
 
 							byte	number_of_additional_copy = (byte)0x1 ;
 							ushort	RefPic_Copy = 0x7FF ;
 
-							if (0xFF != abyBuff[14] || 0xFF != abyBuff[15])
+							if (0xFF != abyRpiRecord[iCopyTop+0] || 0xFF != abyRpiRecord[iCopyTop+1])
 							{
 								number_of_additional_copy = 0x1 ;
-								RefPic_Copy = (ushort)((abyBuff[14]<<8) | abyBuff[15]) ;
+								RefPic_Copy = (ushort)((abyRpiRecord[iCopyTop+0]<<8) | abyRpiRecord[iCopyTop+1]) ;
 							}
-							if (0xFF != abyBuff[16] || 0xFF != abyBuff[17])
+							if (0xFF != abyRpiRecord[iCopyTop+2] || 0xFF != abyRpiRecord[iCopyTop+3])
 							{
 								number_of_additional_copy = 0x2 ;
-								RefPic_Copy = (ushort)((abyBuff[16]<<8) | abyBuff[17]) ;
+								RefPic_Copy = (ushort)((abyRpiRecord[iCopyTop+2]<<8) | abyRpiRecord[iCopyTop+3]) ;
 							}
-							if (0xFF != abyBuff[18] || 0xFF != abyBuff[19])
+							if (0xFF != abyRpiRecord[iCopyTop+4] || 0xFF != abyRpiRecord[iCopyTop+5])
 							{
 								number_of_additional_copy = 0x3 ;
-								RefPic_Copy = (ushort)((abyBuff[18]<<8) | abyBuff[19]) ;
+								RefPic_Copy = (ushort)((abyRpiRecord[iCopyTop+4]<<8) | abyRpiRecord[iCopyTop+5]) ;
 							}
-							if (0xFF != abyBuff[20] || 0xFF != abyBuff[21])
+							if (0xFF != abyRpiRecord[iCopyTop+6] || 0xFF != abyRpiRecord[iCopyTop+7])
 							{
 								number_of_additional_copy = 0x4 ;
-								RefPic_Copy = (ushort)((abyBuff[20]<<8) | abyBuff[21]) ;
+								RefPic_Copy = (ushort)((abyRpiRecord[iCopyTop+6]<<8) | abyRpiRecord[iCopyTop+7]) ;
 							}
 
 
