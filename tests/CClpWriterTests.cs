@@ -31,8 +31,9 @@ namespace Tests
 
 			byte[] bytes = File.ReadAllBytes(clp);
 			Assert.Equal(182, bytes.Length);
-			// header slots: the ends of ClipInfo, of the grain info and of SequenceInfo
-			Assert.Equal(Hex("00000030 00000072 0000006C"), bytes[8..20]);
+			// header slots: the starts of SequenceInfo, of the grain info and of CPI, whose type 1 follows its length
+			Assert.Equal(Hex("00000030 0000006C 00000072"), bytes[8..20]);
+			Assert.Equal(Hex("0001"), bytes[0x76..0x78]);
 			// the video, audio and subtitle streams' static info
 			Assert.Equal(Hex("E0 00 00000008 14 20 00000000 00 00" +
 				"BD 00 00000008 F0 00 6A61 02 01 00 00" +

@@ -60,9 +60,9 @@ namespace ClpWriter {
                 m_bw.Write(m_ascii.GetBytes("CLPI"));
                 m_bw.Write(m_ascii.GetBytes("0088"));
                 long startPosition = m_fsOut.Position;
-                m_bw.Write((uint)0);                        // ClipInfo();[start address]
-                long startPosition2 = m_fsOut.Position;
                 m_bw.Write((uint)0);                        // SequenceInfo();[start address]
+                long startPosition2 = m_fsOut.Position;
+                m_bw.Write((uint)0);                        // FundamentalGrainInfo();[start address]
                 long startPosition3 = m_fsOut.Position;
                 m_bw.Write((uint)0);                        // CPI();[start address]
                 m_bw.Write(new byte[20]);                   // reserved_for_future_use
@@ -78,13 +78,13 @@ namespace ClpWriter {
 
                 WriteSequenceInfo();
                 nextPosition = m_fsOut.Position;
-                m_fsOut.Position = startPosition3;
+                m_fsOut.Position = startPosition2;
                 m_bw.Write(CommonLibrary.CStaticMethods.To32bitsByteArray((uint)nextPosition));
                 m_fsOut.Position = nextPosition;
 
                 WriteFundamentalGrainInfo();
                 nextPosition = m_fsOut.Position;
-                m_fsOut.Position = startPosition2;
+                m_fsOut.Position = startPosition3;
                 m_bw.Write(CommonLibrary.CStaticMethods.To32bitsByteArray((uint)nextPosition));
                 m_fsOut.Position = nextPosition;
 

@@ -48,6 +48,8 @@ namespace XmlConverter
 			{
 				throw new Exception("Failed to open \"es.lst\" file.") ;
 			}
+			// 例外で抜けた場合も es.lst を閉じる
+			using BinaryReader	brLstFileOnExit = brLstFile ;
 
 			byte[] abyBuff ;
 			abyBuff = brLstFile.ReadBytes(2) ;
@@ -669,6 +671,8 @@ namespace XmlConverter
 				fsXuiFile.Close() ;
 				throw exp ;
 			}
+			// 例外で抜けた場合も xui を閉じる
+			using BinaryReader	brXuiFileOnExit = brXuiFile ;
 
 			// rpi 読み込み
 			FileStream		fsRpiFile = null ;
@@ -719,6 +723,8 @@ namespace XmlConverter
 					fsRpiFile.Close() ;
 					throw exp ;
 				}
+				// 例外で抜けた場合も rpi を閉じる
+				using BinaryReader	brRpiFileOnExit = brRpiFile ;
 
 				abyBuff = brRpiFile.ReadBytes(26) ;
 				if (26 != abyBuff.Length)
@@ -1040,6 +1046,8 @@ namespace XmlConverter
 				fsXuiFile.Close() ;
 				throw exp ;
 			}
+			// 例外で抜けた場合も xui を閉じる
+			using BinaryReader	brXuiFileOnExit = brXuiFile ;
 
 			byte[] abyBuff ;
 			sbyte sbPtsTop = 13 ;
