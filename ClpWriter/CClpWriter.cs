@@ -8,7 +8,7 @@ namespace ClpWriter {
 	// CLPファイルを書き出します．
 
 	public class CClpWriter {
-		private bool m_bFlag = false;
+		private bool m_bWritable = false;
 		private XmlDocument m_InXmlDoc;
 		private FileStream m_fsOut;
 		private XmlDocument m_InMarkXmlDoc;
@@ -33,11 +33,11 @@ namespace ClpWriter {
 			// FileMode.Create truncates any existing file at this path. FileShare.Read lets other
 			// readers open it while it is being written.
 			this.m_fsOut = new FileStream(strOutFilePath, FileMode.Create, FileAccess.Write, FileShare.Read);
-			this.m_bw = new BinaryWriter((Stream)this.m_fsOut);
+			this.m_bw = new BinaryWriter(this.m_fsOut);
 			this.m_ascii = new System.Text.ASCIIEncoding();
 			// The flag makes WriteCLP one-shot: it is cleared after a successful write, and the
 			// streams are closed, so a second call returns false.
-			this.m_bFlag = true;
+			this.m_bWritable = true;
         }
 
         /// <summary>
@@ -49,7 +49,7 @@ namespace ClpWriter {
         {
             try
             {
-                if (!m_bFlag)
+                if (!m_bWritable)
                 {
                     return false;
                 }
@@ -59,11 +59,11 @@ namespace ClpWriter {
                 // 40.
                 m_bw.Write(m_ascii.GetBytes("CLPI"));
                 m_bw.Write(m_ascii.GetBytes("0088"));
-                long startPosition = m_fsOut.Position;
+                long posSequenceInfoAddress = m_fsOut.Position;
                 m_bw.Write((uint)0);                        // SequenceInfo();[start address]
-                long startPosition2 = m_fsOut.Position;
+                long posGrainInfoAddress = m_fsOut.Position;
                 m_bw.Write((uint)0);                        // FundamentalGrainInfo();[start address]
-                long startPosition3 = m_fsOut.Position;
+                long posCPIAddress = m_fsOut.Position;
                 m_bw.Write((uint)0);                        // CPI();[start address]
                 m_bw.Write(new byte[20]);                   // reserved_for_future_use
 
@@ -72,19 +72,19 @@ namespace ClpWriter {
                 // returns to the end to continue.
                 WriteClipInfo();
                 long nextPosition = m_fsOut.Position;
-                m_fsOut.Position = startPosition;
+                m_fsOut.Position = posSequenceInfoAddress;
                 m_bw.Write(CommonLibrary.CStaticMethods.To32bitsByteArray((uint)nextPosition));
                 m_fsOut.Position = nextPosition;
 
                 WriteSequenceInfo();
                 nextPosition = m_fsOut.Position;
-                m_fsOut.Position = startPosition2;
+                m_fsOut.Position = posGrainInfoAddress;
                 m_bw.Write(CommonLibrary.CStaticMethods.To32bitsByteArray((uint)nextPosition));
                 m_fsOut.Position = nextPosition;
 
                 WriteFundamentalGrainInfo();
                 nextPosition = m_fsOut.Position;
-                m_fsOut.Position = startPosition3;
+                m_fsOut.Position = posCPIAddress;
                 m_bw.Write(CommonLibrary.CStaticMethods.To32bitsByteArray((uint)nextPosition));
                 m_fsOut.Position = nextPosition;
 
@@ -92,7 +92,7 @@ namespace ClpWriter {
 
                 // Cleared only on success. On failure the catch below closes both streams before
                 // rethrowing, so the object cannot be reused either way.
-                m_bFlag = false;
+                m_bWritable = false;
             }
             catch (Exception e)
             {
@@ -159,11 +159,10 @@ namespace ClpWriter {
                 throw new Exception("Invalid input xml file.");
             }
 
-            XmlAttributeCollection atcCol = xSequenceInfo.Attributes;
             // A missing start or end time attribute is written as 0.
             ulong presentation_start_time = 0;
             ulong presentation_end_time = 0;
-            foreach (XmlAttribute atc in atcCol)
+            foreach (XmlAttribute atc in xSequenceInfo.Attributes)
             {
                 // (1)attributeがpresentation_start_timeの場合
                 if ("presentation_start_time" == atc.Name)
@@ -186,9 +185,7 @@ namespace ClpWriter {
             // branch below writes data for. More than 255 children would wrap.
             m_bw.Write((Byte)xSequenceInfo.ChildNodes.Count);  //number_of_streams_in_ps
 
-            XmlNodeList xnl;
-            xnl = xSequenceInfo.ChildNodes;
-            foreach (XmlNode xStreamInfo in xnl)
+            foreach (XmlNode xStreamInfo in xSequenceInfo.ChildNodes)
             {
                 // StreamInfoのcodingと書き込み
                 WriteStreamInfo(xStreamInfo);
@@ -214,8 +211,7 @@ namespace ClpWriter {
             // A missing private_stream_id is written as 0, and so is a missing stream_id. The 0
             // stream id then matches none of the video, audio or subtitle branches.
             byte privateStreamID = 0;
-            XmlAttributeCollection atcCol = node.Attributes;
-            foreach (XmlAttribute atc in atcCol)
+            foreach (XmlAttribute atc in node.Attributes)
             {
                 if ("stream_id" == atc.Name)
                 {
@@ -235,7 +231,7 @@ namespace ClpWriter {
             // covers everything after this field, including the two trailing bytes.
             m_bw.Write((uint)0);
 
-            long startPosition1 = m_fsOut.Position;
+            long internalPosition = m_fsOut.Position;
             WriteSequenceInfoStatic(streamID, privateStreamID, node);
 
             // (15)reserved_for_word_align
@@ -246,7 +242,7 @@ namespace ClpWriter {
             // (17)[endの計算]static_info_lengthを計算して，書き出す．
             long nextPosition = m_fsOut.Position;
             m_fsOut.Position = startPosition;
-            m_bw.Write(CommonLibrary.CStaticMethods.To32bitsByteArray((uint)(nextPosition - startPosition1)));
+            m_bw.Write(CommonLibrary.CStaticMethods.To32bitsByteArray((uint)(nextPosition - internalPosition)));
             m_fsOut.Position = nextPosition;
         }
 
@@ -486,7 +482,7 @@ namespace ClpWriter {
             m_bw.Write((uint)0);            // length;
 
             // The length counts only the two bytes after the field, so it is always 2.
-            long startPosition2 = m_fsOut.Position;
+            long internalPosition = m_fsOut.Position;
 
             // (3)SystemControlは０
             // (4)４バイトビットを整えるため，ゼロ埋め
@@ -495,7 +491,7 @@ namespace ClpWriter {
 
             long nextPosition = m_fsOut.Position;
             m_fsOut.Position = startPosition;
-            m_bw.Write(CommonLibrary.CStaticMethods.To32bitsByteArray((uint)(nextPosition - startPosition2)));
+            m_bw.Write(CommonLibrary.CStaticMethods.To32bitsByteArray((uint)(nextPosition - internalPosition)));
             m_fsOut.Position = nextPosition;
         }
 
@@ -503,15 +499,15 @@ namespace ClpWriter {
         {
             long startPosition = m_fsOut.Position;
             m_bw.Write((uint)0);                        // length;
-            long startPosition2 = m_fsOut.Position;
+            long internalPosition = m_fsOut.Position;
             // CPI_type is 1, and the EP map follows it directly. The length covers both.
-            m_bw.Write(CommonLibrary.CStaticMethods.To16bitsByteArray((ushort)1));   // CPI_type = 1;
+            m_bw.Write(CommonLibrary.CStaticMethods.To16bitsByteArray(1));   // CPI_type = 1;
 
             WriteEpMap();
 
             long nextPosition = m_fsOut.Position;
             m_fsOut.Position = startPosition;
-            m_bw.Write(CommonLibrary.CStaticMethods.To32bitsByteArray((uint)(nextPosition - startPosition2)));
+            m_bw.Write(CommonLibrary.CStaticMethods.To32bitsByteArray((uint)(nextPosition - internalPosition)));
             m_fsOut.Position = nextPosition;
         }
 
@@ -600,11 +596,11 @@ namespace ClpWriter {
                     // The first patched value is the number of entries returned, not a byte size.
                     // The second is the entry list's offset from the start of the EP map. For
                     // example, one video stream gives 2 + 10 = 12.
-                    uint iEpMapForOneStreamSize = WriteEpMapForOneStreamVideo(xStreamInfo.SelectSingleNode("./CPI/EP_map"));
+                    uint numberOfEntries = WriteEpMapForOneStreamVideo(xStreamInfo.SelectSingleNode("./CPI/EP_map"));
 
                     long nextPosition = m_fsOut.Position;
                     m_fsOut.Position = posLengthWritten[index];
-                    m_bw.Write(CommonLibrary.CStaticMethods.To32bitsByteArray(iEpMapForOneStreamSize));
+                    m_bw.Write(CommonLibrary.CStaticMethods.To32bitsByteArray(numberOfEntries));
                     m_bw.Write(CommonLibrary.CStaticMethods.To32bitsByteArray((uint)(posLength - startPosition)));
                     m_fsOut.Position = nextPosition;
                     index++;
@@ -612,11 +608,11 @@ namespace ClpWriter {
                 else if (189 == streamID && (0x80 <= privateStreamID && privateStreamID <= 0x9F))
                 {
                     long posLength = m_fsOut.Position;
-                    uint iEpMapForOneStreamSize = WriteEpMapForOneStreamSubtitle(xStreamInfo.SelectSingleNode("./CPI/EP_map"));
+                    uint numberOfEntries = WriteEpMapForOneStreamSubtitle(xStreamInfo.SelectSingleNode("./CPI/EP_map"));
 
                     long nextPosition = m_fsOut.Position;
                     m_fsOut.Position = posLengthWritten[index];
-                    m_bw.Write(CommonLibrary.CStaticMethods.To32bitsByteArray(iEpMapForOneStreamSize));
+                    m_bw.Write(CommonLibrary.CStaticMethods.To32bitsByteArray(numberOfEntries));
                     m_bw.Write(CommonLibrary.CStaticMethods.To32bitsByteArray((uint)(posLength - startPosition)));
                     m_fsOut.Position = nextPosition;
                     index++;
@@ -639,14 +635,14 @@ namespace ClpWriter {
 
             ulong PTS_EP_start_base = 0, PTS_EP_start_ext = 0, PTS_EP_start = 0;
             uint RPN_EP_start = 0;
-            ulong tmp64bit22pts = 0;
-            bool bFlg = true;
+            ulong packedPts = 0;
+            bool bFirstEntry = true;
             // A missing CPI/EP_map element makes epMap null, and this loop then throws.
-            foreach (XmlNode epMapForOneStream in epMap.ChildNodes)
+            foreach (XmlNode epEntry in epMap.ChildNodes)
             {
                 bool bIsPTS = false;
                 bool bIsRPN = false;
-                foreach (XmlAttribute atc in epMapForOneStream.Attributes)
+                foreach (XmlAttribute atc in epEntry.Attributes)
                 {
                     if ("index_N_minus1" == atc.Name)
                     {
@@ -681,7 +677,7 @@ namespace ClpWriter {
                 }
                 // 前回と比較
                 // 最初のループだけは比較しない．
-                if (!bFlg)
+                if (!bFirstEntry)
                 {
                     // After the first entry, both PTS and RPN must rise strictly. An equal or
                     // smaller value stops the whole write.
@@ -697,12 +693,12 @@ namespace ClpWriter {
                 PTS_EP_start_ext <<= 33;
                 PTS_EP_start_ext &= 0x000ffe00000000;
                 PTS_EP_start &= 0x00000001ffffffff;
-                tmp64bit22pts = PTS_EP_start_base | PTS_EP_start_ext | PTS_EP_start;
-                m_bw.Write(CommonLibrary.CStaticMethods.To48bitsByteArray(tmp64bit22pts));
-                m_bw.Write(CommonLibrary.CStaticMethods.To32bitsByteArray((uint)RPN_EP_start));
+                packedPts = PTS_EP_start_base | PTS_EP_start_ext | PTS_EP_start;
+                m_bw.Write(CommonLibrary.CStaticMethods.To48bitsByteArray(packedPts));
+                m_bw.Write(CommonLibrary.CStaticMethods.To32bitsByteArray(RPN_EP_start));
 
                 iCounter++;
-                bFlg = false;
+                bFirstEntry = false;
             }
             return iCounter;
 
@@ -718,12 +714,12 @@ namespace ClpWriter {
             // RPN_EP_start
             uint RPN_EP_start = 0;
 
-            ulong tmp64bit22pts = 0;
-            foreach (XmlNode epMapForOneStream in epMap.ChildNodes)
+            ulong packedPts = 0;
+            foreach (XmlNode epEntry in epMap.ChildNodes)
             {
                 // Values missing from an entry carry over from the previous entry, or stay 0 for
                 // the first one.
-                foreach (XmlAttribute atc in epMapForOneStream.Attributes)
+                foreach (XmlAttribute atc in epEntry.Attributes)
                 {
                     if ("PTS_EP_start" == atc.Name)
                     {
@@ -737,8 +733,8 @@ namespace ClpWriter {
 
                 bool bIsChapter = false;
                 // MarkXMLfileの読み込み
-                XmlNode ptsPathElement = this.m_InMarkXmlDoc.SelectSingleNode("/MarkDescription");
-                foreach (XmlNode markItem in ptsPathElement)
+                XmlNode markDescription = this.m_InMarkXmlDoc.SelectSingleNode("/MarkDescription");
+                foreach (XmlNode markItem in markDescription)
                 {
                     foreach (XmlAttribute atc in markItem.Attributes)
                     {
@@ -752,17 +748,17 @@ namespace ClpWriter {
                 }
                 if (!bIsChapter)
                 {
-                    tmp64bit22pts = 0x000000000000;
+                    packedPts = 0x000000000000;
                 }
                 else if (bIsChapter)
                 {
-                    tmp64bit22pts = 0x800000000000;
+                    packedPts = 0x800000000000;
                 }
 
                 // PTS is cut to its low 33 bits so it cannot overlap the chapter flag in bit 47.
                 PTS_EP_start &= 0x00000001ffffffff;
-                tmp64bit22pts |= PTS_EP_start;
-                m_bw.Write(CommonLibrary.CStaticMethods.To48bitsByteArray(tmp64bit22pts));
+                packedPts |= PTS_EP_start;
+                m_bw.Write(CommonLibrary.CStaticMethods.To48bitsByteArray(packedPts));
                 m_bw.Write(CommonLibrary.CStaticMethods.To32bitsByteArray(RPN_EP_start));
 
                 iCounter++;
