@@ -183,19 +183,19 @@ namespace XmlConverter
 					ulong nTick		= 0 ;
 					ulong nResolution	= 0 ;
 
-					foreach(XmlNode aa in childNode.ChildNodes)
+					foreach(XmlNode durationNode in childNode.ChildNodes)
 					{
-						if (aa.Name == "Second")
+						if (durationNode.Name == "Second")
 						{
-							nSecond = CStaticMethods.To64bits(aa.InnerText) ;
+							nSecond = CStaticMethods.To64bits(durationNode.InnerText) ;
 						}
-						else if(aa.Name == "Tick")
+						else if(durationNode.Name == "Tick")
 						{
-							nTick = CStaticMethods.To64bits(aa.InnerText) ;
+							nTick = CStaticMethods.To64bits(durationNode.InnerText) ;
 						}
-						else if(aa.Name == "Resolution")
+						else if(durationNode.Name == "Resolution")
 						{
-							nResolution = CStaticMethods.To64bits(aa.InnerText) ;
+							nResolution = CStaticMethods.To64bits(durationNode.InnerText) ;
 						}
 					}
 
@@ -226,15 +226,15 @@ namespace XmlConverter
 			uint nMuxRate		= 0 ;
 			uint nSTDDelay	= 0 ;
 
-			foreach(XmlNode aa in nodelist[0])
+			foreach(XmlNode childNode in nodelist[0])
 			{
-				if ("MuxRate" == aa.Name)
+				if ("MuxRate" == childNode.Name)
 				{
-					nMuxRate = CStaticMethods.To32bits(aa.InnerText) ;
+					nMuxRate = CStaticMethods.To32bits(childNode.InnerText) ;
 				}
-				else if("STDDelay" == aa.Name)
+				else if("STDDelay" == childNode.Name)
 				{
-					nSTDDelay = CStaticMethods.To32bits(aa.InnerText) ;
+					nSTDDelay = CStaticMethods.To32bits(childNode.InnerText) ;
 				}
 			}
 
@@ -250,7 +250,7 @@ namespace XmlConverter
 		{
 			XmlElement StreamElement ;
 
-			byte		byFiler ;
+			byte		byFileIndex ;
 			XmlAttribute atr ;
 			byte		byStreamID ;
 			byte		byPrivateStreamID ;
@@ -278,12 +278,12 @@ namespace XmlConverter
 				StreamElement.Attributes.Append(atr) ;
 
 				atr = m_OutXmlDoc.CreateAttribute("P-STD_buffer") ;
-				for(byFiler=0; byFiler<m_abyXuiFileStreamID.Length; byFiler++)
+				for(byFileIndex=0; byFileIndex<m_abyXuiFileStreamID.Length; byFileIndex++)
 				{
-					if (m_abyXuiFileStreamID[byFiler] == byStreamID &&
-						m_abyXuiFilePrivateStreamID[byFiler] == byPrivateStreamID)
+					if (m_abyXuiFileStreamID[byFileIndex] == byStreamID &&
+						m_abyXuiFilePrivateStreamID[byFileIndex] == byPrivateStreamID)
 					{
-						atr.Value = "0x" + m_aushortPstdBuffer[byFiler].ToString("x").ToUpper() ;
+						atr.Value = "0x" + m_aushortPstdBuffer[byFileIndex].ToString("x").ToUpper() ;
 					}
 				}
 				StreamElement.Attributes.Append(atr) ;
@@ -304,13 +304,13 @@ namespace XmlConverter
 					AddSubtitleStreamInfo(StreamElement, node) ;
 				}
 				
-				for(byFiler=0; byFiler<m_abyXuiFileStreamID.Length; byFiler++)
+				for(byFileIndex=0; byFileIndex<m_abyXuiFileStreamID.Length; byFileIndex++)
 				{
-					if (m_abyXuiFileStreamID[byFiler] == byStreamID &&
-						m_abyXuiFilePrivateStreamID[byFiler] == byPrivateStreamID)
+					if (m_abyXuiFileStreamID[byFileIndex] == byStreamID &&
+						m_abyXuiFilePrivateStreamID[byFileIndex] == byPrivateStreamID)
 					{
-						WriteCPI(m_astrXuiFilePath[byFiler],
-							m_astrRpiFilePath[byFiler],
+						WriteCPI(m_astrXuiFilePath[byFileIndex],
+							m_astrRpiFilePath[byFileIndex],
 							StreamElement) ;
 					}
 				}
@@ -705,8 +705,8 @@ namespace XmlConverter
 			{
 				uint	uiBufferSize	= 24 ;
 				sbyte	sbPtsTop		= 13 ;
-				int		iPtsResult		= 20 ;
-				int		iFilterResult	= 19 ;
+				int		iRpnTop			= 20 ;
+				int		iEntryPointByte	= 19 ;
 				ulong	lPts ;
 				uint	uiData ;
 				bool	OnlyOneTime		= true ;
@@ -787,14 +787,14 @@ namespace XmlConverter
 						(ulong)abyBuff[sbPtsTop+3] << 8 |
 						(ulong)abyBuff[sbPtsTop+4] ;
 					uiData = (uint)(
-									(abyBuff[iPtsResult] << 24) |
-									(abyBuff[iPtsResult+1] << 16) |
-									(abyBuff[iPtsResult+2] << 8) |
-									(abyBuff[iPtsResult+3])
+									(abyBuff[iRpnTop] << 24) |
+									(abyBuff[iRpnTop+1] << 16) |
+									(abyBuff[iRpnTop+2] << 8) |
+									(abyBuff[iRpnTop+3])
 								   ) ;
 					if (0x10 == byTypeIndicator &&
 						(abyBuff[1] == 0x1 || abyBuff[1] == 0x2) && // EDRのL または PのL？
-						0x1 == (0x1 & abyBuff[iFilterResult]) )
+						0x1 == (0x1 & abyBuff[iEntryPointByte]) )
 					{
 						// rpi 読み込み
 						if (true == OnlyOneTime)
@@ -827,7 +827,7 @@ namespace XmlConverter
 								iCopyTop		= 4 ;
 							}
 
-							byte	number_of_additional_copy = (byte)0x1 ;
+							byte	number_of_additional_copy = 0x1 ;
 							ushort	RefPic_Copy = 0x7FF ;
 
 							if (0xFF != abyRpiRecord[iCopyTop+0] || 0xFF != abyRpiRecord[iCopyTop+1])
@@ -902,7 +902,7 @@ namespace XmlConverter
 									}while(uiData != RPI_LastN) ;
 								}
 
-								byte number_of_additional_copy = (byte)0x1 ;
+								byte number_of_additional_copy = 0x1 ;
 								ushort RefPic_Copy = 0x7FF ;
 
 								if (0xFF != abyBuff[4] || 0xFF != abyBuff[5])
@@ -963,7 +963,7 @@ namespace XmlConverter
 			{
 				uint	uiBufferSize	= 16 ;
 				sbyte	sbPtsTop		= 7 ;
-				int		iPtsResult		= 12 ;
+				int		iRpnTop			= 12 ;
 				ulong	lPts ;
 				uint	uiData ;
 
@@ -989,10 +989,10 @@ namespace XmlConverter
 						(ulong)abyBuff[sbPtsTop+4] ;
 					uiData = 
 						(uint)(
-								(abyBuff[iPtsResult] << 24) |
-								(abyBuff[iPtsResult+1] << 16) |
-								(abyBuff[iPtsResult+2] << 8) |
-								(abyBuff[iPtsResult+3])
+								(abyBuff[iRpnTop] << 24) |
+								(abyBuff[iRpnTop+1] << 16) |
+								(abyBuff[iRpnTop+2] << 8) |
+								(abyBuff[iRpnTop+3])
 							  ) ;
 					if (0x1 != abyBuff[1])
 					{

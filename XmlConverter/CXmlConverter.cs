@@ -65,8 +65,7 @@ namespace XmlConverter
 		/// </summary>
 		private static string returnDTD()
 		{
-			string strDTD;
-			strDTD = 
+			return
 				// 用途：出力される　XML の　ドキュメントを　DTD にて定義
 
 				// ■　タグ名とサブ要素、それから属性 にて情報を構成
@@ -150,7 +149,6 @@ namespace XmlConverter
 					"RPN_EP_start CDATA #REQUIRED" +
 					">"
 					;
-			return strDTD;
 		}
 
 		/// <summary>
